@@ -1,0 +1,32 @@
+/*
+ * Loads the real mod folder once through the stand-in host's loader and keeps everything the host
+ * prints, so tests can read the log, messages, sounds and flecks.
+ */
+using System;
+using System.IO;
+using Verse;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace VPE_Nexus.Tests
+{
+    public static class TestHost
+    {
+        public static readonly StringWriter Output = new StringWriter();
+
+        public static string Printed => Output.ToString();
+
+        public static void Start()
+        {
+            if (ModLoader.ModRoot == null)
+            {
+                Console.SetOut(Output);
+                string root = AppContext.BaseDirectory;
+                while (!File.Exists(Path.Combine(root, "About", "About.xml")))
+                    root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+                ModLoader.Load(root);
+            }
+        }
+    }
+}
