@@ -47,7 +47,7 @@ namespace Verse
                 amount *= 1f - Mathf.Clamp01(armour);
                 armourNote = armour > 0f ? " (armour " + armour.ToString("0.##") + ")" : "";
             }
-            Console.WriteLine(thing.Label + " takes " + amount.ToString("0.##") + " " + dinfo.Def.defName + " damage from " + (dinfo.Instigator?.Label ?? "nothing") + armourNote);
+            Console.WriteLine(thing.Label + " takes " + amount.ToString("0.##") + " of " + dinfo.Amount.ToString("0.##") + " " + dinfo.Def.defName + " damage from " + (dinfo.Instigator?.Label ?? "nothing") + armourNote);
             if (thing is Pawn pawn)
             {
                 if (amount > 0f)

@@ -565,6 +565,7 @@ namespace Verse.AI
                     return;
                 }
                 costLeft = CostToMoveIntoCell(nextCell);
+                Console.WriteLine(pawn.Label + " steps to " + nextCell + " (" + costLeft.ToString("0.#") + " ticks)");
             }
             if (--costLeft <= 0f)
             {

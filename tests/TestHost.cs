@@ -28,5 +28,16 @@ namespace VPE_Nexus.Tests
                 ModLoader.Load(root);
             }
         }
+
+        /// <summary>Starts a new map in the example program, types the lines into it and returns what they printed.</summary>
+        public static string Play(params string[] lines)
+        {
+            Start();
+            Example.Program.Start();
+            int from = Output.GetStringBuilder().Length;
+            foreach (string line in lines)
+                Example.Program.Run(line);
+            return Printed.Substring(from);
+        }
     }
 }
