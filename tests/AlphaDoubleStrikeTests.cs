@@ -54,8 +54,7 @@ namespace VPE_Nexus.Tests
                 "ability A VPE_Nexus_AlphaStrike", "cast A VPE_Nexus_AlphaStrike B", "tick 1");
             Assert.Contains("B takes 15 of 15 Cut damage from A", log);
             Program.Pawns["A"].equipment.Primary.statValues[StatDefOf.MeleeWeapon_AverageDPS] = 20f;
-            Program.Run("tick 10");
-            Assert.Contains("B takes 30 of 30 Cut damage from A", TestHost.Printed);
+            Assert.Contains("B takes 30 of 30 Cut damage from A", TestHost.Type("tick 10"));
         }
 
         [Fact]
@@ -64,7 +63,7 @@ namespace VPE_Nexus.Tests
             TestHost.Play("pawn A player 5 5", "pawn B enemy 6 5", "ability A VPE_Nexus_AlphaStrike",
                 "cast A VPE_Nexus_AlphaStrike B", "tick 1");
             Program.Pawns["B"].Kill(null);
-            Program.Run("tick 1");
+            TestHost.Type("tick 1");
             Assert.Empty(Program.Pawns["A"].health.hediffSet.hediffs);
         }
 

@@ -34,6 +34,12 @@ namespace VPE_Nexus.Tests
         {
             Start();
             Example.Program.Start();
+            return Type(lines);
+        }
+
+        /// <summary>Types the lines into the example program's current map and returns what they printed.</summary>
+        public static string Type(params string[] lines)
+        {
             int from = Output.GetStringBuilder().Length;
             foreach (string line in lines)
                 Example.Program.Run(line);
