@@ -71,7 +71,8 @@ namespace VPE_Nexus.Example
                     if (a.Length > 3)
                         hediff.Severity = Number(a[3]);
                     Named(a[1]).health.AddHediff(hediff);
-                    Console.WriteLine(a[1] + " gains " + hediff.Label);
+                    if (hediff is Hediff_Injury)
+                        Console.WriteLine(a[1] + " gains " + hediff.Label);
                     break;
                 case "tick":
                     for (int i = int.Parse(a[1]); i > 0; i--)
@@ -113,6 +114,7 @@ namespace VPE_Nexus.Example
                     {
                         "goto" => new Job(JobDefOf.Goto, Cell(a, 3)),
                         "wait" => new Job(JobDefOf.Wait_Combat, pawn.Position),
+                        "meditate" => new Job(JobDefOf.Meditate, pawn.Position),
                         "attack" => new Job(JobDefOf.AttackMelee, Named(a[3])),
                         _ => throw new ArgumentException("unknown order " + a[2]),
                     };

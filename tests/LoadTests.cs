@@ -14,8 +14,8 @@ namespace VPE_Nexus.Tests
         public void ModLoadsBindsDefsAndAppliesPatches()
         {
             TestHost.Start();
-            Assert.Contains("VPE-Nexus: Harmony patches applied.", TestHost.Printed);
-            Assert.DoesNotContain("[Error]", TestHost.Printed);
+            Assert.Contains("VPE-Nexus: Harmony patches applied.", TestHost.Loaded);
+            Assert.DoesNotContain("[Error]", TestHost.Loaded);
             Assert.Same(DefDatabase<FleckDef>.GetNamed("VPE_EnigmaBlackHoleFleck"), VPE_FleckDefOf.VPE_EnigmaBlackHoleFleck);
             Patches patches = Harmony.GetPatchInfo(AccessTools.Method(typeof(Pawn), nameof(Pawn.PreApplyDamage)));
             Assert.Contains(patches.Prefixes.Concat(patches.Postfixes), p => p.owner == "com.vpe_nexus.mod");

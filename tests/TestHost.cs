@@ -17,6 +17,9 @@ namespace VPE_Nexus.Tests
 
         public static string Printed => Output.ToString();
 
+        /// <summary>What the load printed, before any test played.</summary>
+        public static string Loaded { get; private set; }
+
         public static void Start()
         {
             if (ModLoader.ModRoot == null)
@@ -26,6 +29,7 @@ namespace VPE_Nexus.Tests
                 while (!File.Exists(Path.Combine(root, "About", "About.xml")))
                     root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
                 ModLoader.Load(root);
+                Loaded = Printed;
             }
         }
 
