@@ -93,6 +93,10 @@ namespace VPE_Nexus.Example
                         for (int z = int.Parse(a[2]); z <= int.Parse(a[4]); z++)
                             map.terrainCost[new IntVec3(x, 0, z)] = Number(a[5]);
                     break;
+                case "wall":
+                    map.walls.Add(Cell(a, 1));
+                    Console.WriteLine("Wall at " + Cell(a, 1));
+                    break;
                 case "ability":
                     Named(a[1]).Abilities.GiveAbility(Def<AbilityDef>(a[2]));
                     Console.WriteLine(a[1] + " learns " + a[2]);

@@ -282,6 +282,13 @@ namespace Verse
 
         public void AddHediff(Hediff hediff, DamageInfo? dinfo = null)
         {
+            Hediff same = hediff is Hediff_Injury ? null : hediffSet.GetFirstHediffOfDef(hediff.def);
+            if (same != null)
+            {
+                same.Severity += hediff.Severity;
+                Console.WriteLine(pawn.Label + " gains " + same.Label);
+                return;
+            }
             hediffSet.hediffs.Add(hediff);
             if (!(hediff is Hediff_Injury))
                 Console.WriteLine(pawn.Label + " gains " + hediff.Label);

@@ -529,7 +529,6 @@ namespace Verse.AI
         public void StartPath(IntVec3 dest)
         {
             destination = dest;
-            nextCell = IntVec3.Invalid;
         }
 
         public void StopDead()
