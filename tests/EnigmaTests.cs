@@ -42,7 +42,7 @@ namespace VPE_Nexus.Tests
         {
             TestHost.Play("pawn C player 2 2 melee=10", "pawn E enemy 28 28", "hediff E VPE_Enigma_Enemistad 20",
                 "hediff C VPE_Enigma_NegativeReflection 100", "ability C VPE_Enigma_BlackHole", "ability C VPE_Enigma_Annihilation",
-                "cast C VPE_Enigma_BlackHole 28 28", "tick 100");
+                "cast C VPE_Enigma_BlackHole 28 28", "tick 200");
             int damage = (int)Math.Round((1.5 * Severity("E", "VPE_Enigma_Enemistad") * 10 + 1) * 1.5);
             string log = TestHost.Type("cast C VPE_Enigma_Annihilation");
             Assert.Contains("Explosion of VPE_Enigma_Annihilation (" + damage + ") radius 9 at (28, 28)", log);
@@ -71,16 +71,18 @@ namespace VPE_Nexus.Tests
         }
 
         [Theory]
-        [InlineData("", 25)]
-        [InlineData("VPE_Enigma_PullSpeedBuff", 22)]
-        [InlineData("VPE_Enigma_PullSpeedTier3", 19)]
-        public void PullSpeedTiersShortenThePullInterval(string buff, int x)
+        [InlineData("", 3)]
+        [InlineData("VPE_Enigma_PullSpeedBuff", 6)]
+        [InlineData("VPE_Enigma_PullSpeedTier3", 10)]
+        public void PullSpeedTiersShortenThePullInterval(string buff, int pulls)
         {
             TestHost.Play("pawn C player 2 2", "pawn E enemy 28 28", "ability C VPE_Enigma_BlackHole");
             if (buff != "")
                 TestHost.Type("hediff C " + buff);
-            TestHost.Type("cast C VPE_Enigma_BlackHole 19 28", "tick 300");
-            Assert.Equal(x, Program.Pawns["E"].Position.x);
+            TestHost.Type("cast C VPE_Enigma_BlackHole 19 28", "tick 20");
+            int start = Program.Pawns["E"].Position.x;
+            TestHost.Type("tick 300");
+            Assert.Equal(Math.Min(start - 19, pulls), start - Program.Pawns["E"].Position.x);
         }
 
         [Fact]
