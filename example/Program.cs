@@ -97,6 +97,17 @@ namespace VPE_Nexus.Example
                     map.walls.Add(Cell(a, 1));
                     Console.WriteLine("Wall at " + Cell(a, 1));
                     break;
+                case "save":
+                    Scribe.SaveMap(map, a[1]);
+                    Console.WriteLine("Saved to " + a[1]);
+                    break;
+                case "load":
+                    Map loaded = Scribe.LoadMap(a[1]);
+                    Pawns.Clear();
+                    foreach (Pawn spawned in loaded.mapPawns.AllPawnsSpawned)
+                        Pawns[spawned.Label] = spawned;
+                    Console.WriteLine("Loaded " + a[1]);
+                    break;
                 case "ability":
                     Named(a[1]).Abilities.GiveAbility(Def<AbilityDef>(a[2]));
                     Console.WriteLine(a[1] + " learns " + a[2]);

@@ -33,10 +33,11 @@ namespace VPE_Nexus.Tests
             }
         }
 
-        /// <summary>Starts a new map in the example program, types the lines into it and returns what they printed.</summary>
+        /// <summary>Starts a new map in the example program with the random numbers seeded anew, types the lines into it and returns what they printed.</summary>
         public static string Play(params string[] lines)
         {
             Start();
+            Rand.random = new Random(1);
             Example.Program.Start();
             return Type(lines);
         }
