@@ -19,7 +19,7 @@ namespace VPE_Nexus.Tests
     {
         private static float Severity(string pawn, string hediff)
         {
-            return Program.Pawns[pawn].health.hediffSet.GetFirstHediffOfDef(HediffDef.Named(hediff))?.Severity ?? 0f;
+            return TestHost.Hediff(pawn, hediff).Severity;
         }
 
         private static int Wells => Find.CurrentMap.listerThings.ThingsOfDef(DefDatabase<ThingDef>.GetNamed("VPE_EnigmaBlackHole")).Count;

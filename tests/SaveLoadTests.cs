@@ -22,14 +22,14 @@ namespace VPE_Nexus.Tests
                 "pawn C player 20 20", "hediff C VPE_Nameless_PassiveReplication", "hediff C VPE_Nameless_KillStacks 7", "draft C",
                 "pawn V enemy 21 20", "hediff C VPE_Nexus_DoubleStrikeBuff", "cast A VPE_Nexus_AlphaStrike B", "tick 25");
             Program.Pawns["V"].Kill(null);
-            ((Hediff_DoubleStrike)Program.Pawns["C"].health.hediffSet.GetFirstHediffOfDef(HediffDef.Named("VPE_Nexus_DoubleStrikeBuff"))).attackCount = 3;
+            ((Hediff_DoubleStrike)TestHost.Hediff("C", "VPE_Nexus_DoubleStrikeBuff")).attackCount = 3;
             before += TestHost.Type("save " + file, "tick 500");
             string after = TestHost.Type("load " + file, "tick 100", "show C");
             int hits = Regex.Matches(before.Substring(0, before.IndexOf("Saved to")), "B takes 15 of 15 Cut damage from A").Count;
             Assert.Equal(7 - hits, Regex.Matches(after, "B takes 15 of 15 Cut damage from A").Count);
             Assert.Contains("A loses alpha striker", after);
             Assert.Contains("harvested souls (7 cargas)", after);
-            Assert.Equal(3, ((Hediff_DoubleStrike)Program.Pawns["C"].health.hediffSet.GetFirstHediffOfDef(HediffDef.Named("VPE_Nexus_DoubleStrikeBuff"))).attackCount);
+            Assert.Equal(3, ((Hediff_DoubleStrike)TestHost.Hediff("C", "VPE_Nexus_DoubleStrikeBuff")).attackCount);
             NamelessDecoy decoy = Find.CurrentMap.listerThings.AllThings.OfType<NamelessDecoy>().Single();
             Assert.Same(Program.Pawns["C"], decoy.pawn);
             Assert.Same(Faction.OfPlayer, decoy.Faction);

@@ -14,7 +14,7 @@ namespace VPE_Nexus.Tests
     {
         private static float Charges(string pawn)
         {
-            return Program.Pawns[pawn].health.hediffSet.GetFirstHediffOfDef(HediffDef.Named("VPE_Nameless_KillStacks")).Severity;
+            return TestHost.Hediff(pawn, "VPE_Nameless_KillStacks").Severity;
         }
 
         private static void Kill(string victim, string killer)

@@ -42,6 +42,12 @@ namespace VPE_Nexus.Tests
             return Type(lines);
         }
 
+        /// <summary>The named pawn's first hediff of the def, or null.</summary>
+        public static Hediff Hediff(string pawn, string def)
+        {
+            return Example.Program.Pawns[pawn].health.hediffSet.GetFirstHediffOfDef(HediffDef.Named(def));
+        }
+
         /// <summary>Types the lines into the example program's current map and returns what they printed.</summary>
         public static string Type(params string[] lines)
         {

@@ -21,7 +21,7 @@ namespace VPE_Nexus.Tests
             Assert.Contains("Sound VPE_Nexus_UnstoppableLoop starts looping", log);
             Assert.Contains("B dies (killed by A)", log);
             Assert.Contains("Message (PositiveEvent, A): ¡Imparable! Duración restablecida.", log);
-            Hediff buff = Program.Pawns["A"].health.hediffSet.GetFirstHediffOfDef(HediffDef.Named("VPE_Nexus_UnstoppableBuff"));
+            Hediff buff = TestHost.Hediff("A", "VPE_Nexus_UnstoppableBuff");
             Assert.True(buff.TryGetComp<HediffComp_Disappears>().ticksToDisappear > 3000);
         }
 
@@ -60,7 +60,7 @@ namespace VPE_Nexus.Tests
         {
             TestHost.Play("pawn A player 5 5", "pawn B enemy 6 5", "hediff A VPE_Nexus_UnstoppableBuff");
             Pawn holder = Program.Pawns["A"];
-            HediffComp_Disappears timer = holder.health.hediffSet.GetFirstHediffOfDef(HediffDef.Named("VPE_Nexus_UnstoppableBuff")).TryGetComp<HediffComp_Disappears>();
+            HediffComp_Disappears timer = TestHost.Hediff("A", "VPE_Nexus_UnstoppableBuff").TryGetComp<HediffComp_Disappears>();
             timer.ticksToDisappear = 100;
             Program.Pawns["B"].Kill(null);
             Assert.Equal(100, timer.ticksToDisappear);
