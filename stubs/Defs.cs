@@ -16,7 +16,6 @@ namespace Verse
     {
         public string defName;
         public string label;
-        public string description;
         public List<DefModExtension> modExtensions;
 
         public T GetModExtension<T>() where T : DefModExtension
@@ -34,8 +33,6 @@ namespace Verse
     public static class DefDatabase<T> where T : Def
     {
         private static readonly Dictionary<string, T> defs = new Dictionary<string, T>();
-
-        public static IEnumerable<T> AllDefs => defs.Values;
 
         public static void Add(T def)
         {
@@ -105,8 +102,6 @@ namespace Verse
 
     public class SoundDef : Def
     {
-        public bool sustain;
-
         public static SoundDef Named(string defName) => DefDatabase<SoundDef>.GetNamed(defName);
     }
 
