@@ -14,7 +14,7 @@ namespace VPE_Nexus.Tests
 {
     public class DecoyTests
     {
-        private static List<NamelessDecoy> Decoys => Find.CurrentMap.listerThings.AllThings.OfType<NamelessDecoy>().ToList();
+        internal static List<NamelessDecoy> Decoys => Find.CurrentMap.listerThings.AllThings.OfType<NamelessDecoy>().ToList();
 
         [Fact]
         public void AKillNearADraftedHolderLeavesADecoyThatEnemiesAttackThenItBurstsInTerror()

@@ -30,7 +30,7 @@ namespace VPE_Nexus.Tests
             Assert.Contains("A loses alpha striker", after);
             Assert.Contains("harvested souls (7 cargas)", after);
             Assert.Equal(3, ((Hediff_DoubleStrike)TestHost.Hediff("C", "VPE_Nexus_DoubleStrikeBuff")).attackCount);
-            NamelessDecoy decoy = Find.CurrentMap.listerThings.AllThings.OfType<NamelessDecoy>().Single();
+            NamelessDecoy decoy = DecoyTests.Decoys.Single();
             Assert.Same(Program.Pawns["C"], decoy.pawn);
             Assert.Same(Faction.OfPlayer, decoy.Faction);
             TestHost.Type("tick 499");
