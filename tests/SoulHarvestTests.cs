@@ -19,7 +19,7 @@ namespace VPE_Nexus.Tests
 
         private static void Kill(string victim, string killer)
         {
-            Program.Pawns[victim].Kill(new DamageInfo(DamageDefOf.Cut, 10f, 0f, -1f, killer == null ? null : Program.Pawns[killer]));
+            Program.Pawns[victim].Kill(new DamageInfo(DamageDefOf.Cut, 10f, 0f, -1f, Program.Pawns[killer]));
         }
 
         [Fact]
