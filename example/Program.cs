@@ -52,7 +52,7 @@ namespace VPE_Nexus.Example
             {
                 Execute(a);
             }
-            catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException || e is InvalidOperationException || e is KeyNotFoundException)
+            catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException || e is InvalidOperationException || e is KeyNotFoundException || e is IOException || e is System.Xml.XmlException)
             {
                 Console.WriteLine("Error: " + e.Message);
             }
