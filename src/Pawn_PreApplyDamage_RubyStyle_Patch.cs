@@ -26,13 +26,14 @@ namespace VPE_Nexus
             {
                 // 2. Verificamos si el daño es cuerpo a cuerpo
                 bool isMelee = false;
-                // Melee means a melee weapon, or no weapon with one of five unarmed damage types.
+                // Melee means a melee weapon, or no weapon (unarmed hits carry the attacker's race
+                // def) with one of five unarmed damage types.
                 // A ranged weapon never qualifies, even when its damage is Cut or Blunt.
                 if (dinfo.Weapon != null && dinfo.Weapon.IsMeleeWeapon)
                 {
                     isMelee = true;
                 }
-                else if (dinfo.Weapon == null)
+                else if (dinfo.Weapon == null || dinfo.Weapon == attacker.def)
                 {
                     // Daño de ataque desarmado (puños, patas, etc.)
                     if (dinfo.Def == DamageDefOf.Cut || 

@@ -319,7 +319,7 @@ namespace Verse
                 Console.WriteLine(caster.Label + " misses " + target.Label);
                 return;
             }
-            target.TakeDamage(new DamageInfo(weaponDef?.damage ?? DamageDefOf.Blunt, weaponDef?.damageAmount ?? 8f, 0f, -1f, caster, null, weaponDef));
+            target.TakeDamage(new DamageInfo(weaponDef?.damage ?? DamageDefOf.Blunt, weaponDef?.damageAmount ?? 8f, 0f, -1f, caster, null, weaponDef ?? caster.def));
         }
     }
 

@@ -29,10 +29,12 @@ namespace VPE_Nexus.Tests
         public void RubyStyleMeleeHitsIgnoreArmour()
         {
             string log = TestHost.Play("pawn A player 5 5 weapon=MeleeWeapon_Knife melee=20", "pawn C player 7 5 weapon=MeleeWeapon_Knife melee=20",
-                "pawn B enemy 6 5 ArmorRating_Sharp=0.5", "ability A VPE_Nexus_RubyStyle", "cast A VPE_Nexus_RubyStyle",
-                "order A attack B", "order C attack B", "tick 600");
+                "pawn D player 6 4 melee=20", "pawn B enemy 6 5 ArmorRating_Sharp=0.5 ArmorRating_Blunt=0.5",
+                "ability A VPE_Nexus_RubyStyle", "cast A VPE_Nexus_RubyStyle", "hediff D VPE_Nexus_RubyStyleBuff",
+                "order A attack B", "order C attack B", "order D attack B", "tick 600");
             Assert.Contains("B takes 12 of 12 Cut damage from A (armour ignored)", log);
             Assert.Contains("B takes 6 of 12 Cut damage from C (armour 0.5)", log);
+            Assert.Contains("B takes 8 of 8 Blunt damage from D (armour ignored)", log);
         }
 
         [Fact]
