@@ -88,6 +88,9 @@ namespace VPE_Nexus
             Scribe_Values.Look(ref strikesLeft, "strikesLeft", 0);
             Scribe_Values.Look(ref ticksCounter, "ticksCounter", 0);
             Scribe_Values.Look(ref strikesDone, "strikesDone", 0);
+            Scribe_Values.Look(ref configuredTicksBetween, "configuredTicksBetween", -1);
+            Scribe_Values.Look(ref configuredBaseDamage, "configuredBaseDamage", -1f);
+            Scribe_Values.Look(ref configuredDamageMultiplier, "configuredDamageMultiplier", -1f);
         }
 
         public override void CompPostTick(ref float severityAdjustment)
