@@ -528,13 +528,15 @@ namespace VPE_Nexus
         }
 
         /// <summary>
-        /// Restarts flight on every tick it has stopped while the hediff remains. Volleys fire only
+        /// Restarts flight on every tick it has stopped while the hediff remains, and registers the
+        /// pawn for drawing again when a load has left it out of the renderer. Volleys fire only
         /// while the pawn is on a map.
         /// </summary>
         public override void CompPostTick(ref float severityAdjustment)
         {
             base.CompPostTick(ref severityAdjustment);
             Pawn pawn = Pawn;
+            SoulFlightCrowRenderer.RegisterPawn(pawn);
 
             if (pawn.flight != null && !pawn.flight.Flying)
             {
