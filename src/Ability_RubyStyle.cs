@@ -18,7 +18,6 @@ namespace VPE_Nexus
         {
             base.Cast(targets);
 
-            Pawn pawn = this.pawn;
             HediffDef rubyDef = HediffDef.Named("VPE_Nexus_RubyStyleBuff");
 
             // Si ya lo tiene, lo refresca

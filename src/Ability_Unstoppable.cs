@@ -18,7 +18,6 @@ namespace VPE_Nexus
         {
             base.Cast(targets);
 
-            Pawn pawn = this.pawn;
             HediffDef buffDef = HediffDef.Named("VPE_Nexus_UnstoppableBuff");
 
             Hediff existing = pawn.health.hediffSet.GetFirstHediffOfDef(buffDef);
