@@ -695,13 +695,13 @@ namespace VPE_Nexus
             for (int i = 0; i < SWORD_COUNT; i++)
             {
                 // Spaces the blades evenly by 2π/12 = 30°. For example, blade 3 starts at π/2.
-                float angle = (2f * UnityEngine.Mathf.PI / (float)SWORD_COUNT) * i;
+                float angle = (2f * UnityEngine.Mathf.PI / SWORD_COUNT) * i;
                 visuals.Add(new SwordVisualData
                 {
                     orbitAngle = angle,
                     orbitSpeedMult = 1.0f,
                     orbitRadiusOffset = 0f,
-                    bobPhase = (2f * UnityEngine.Mathf.PI / (float)SWORD_COUNT) * i,
+                    bobPhase = (2f * UnityEngine.Mathf.PI / SWORD_COUNT) * i,
                     bobSpeedMult = 1.0f,
                     clockwise = false
                 });
