@@ -524,7 +524,7 @@ namespace VPE_Nexus
                 pawn.flight.StartFlying();
             }
             // Registrar las espadas orbitales al obtener el hediff
-            SoulFlightCrowRenderer.RegisterPawn(pawn);
+            SoulFlightSwordRenderer.RegisterPawn(pawn);
         }
 
         /// <summary>
@@ -536,7 +536,7 @@ namespace VPE_Nexus
         {
             base.CompPostTick(ref severityAdjustment);
             Pawn pawn = Pawn;
-            SoulFlightCrowRenderer.RegisterPawn(pawn);
+            SoulFlightSwordRenderer.RegisterPawn(pawn);
 
             if (pawn.flight != null && !pawn.flight.Flying)
             {
@@ -595,8 +595,8 @@ namespace VPE_Nexus
                 pawn.flight.ForceLand();
             }
             
-            // Restore normal state and deregister crows
-            SoulFlightCrowRenderer.UnregisterPawn(pawn);
+            // Restore normal state and deregister swords
+            SoulFlightSwordRenderer.UnregisterPawn(pawn);
         }
     }
     // ------------------------------------------------------------------------
@@ -635,7 +635,7 @@ namespace VPE_Nexus
     /// or draw, not in the static constructor.
     /// </summary>
     [StaticConstructorOnStartup]
-    public static class SoulFlightCrowRenderer
+    public static class SoulFlightSwordRenderer
     {
         // Constantes para la espada
         public const int SWORD_COUNT = 12;
@@ -724,7 +724,7 @@ namespace VPE_Nexus
         /// Requires a registered pawn on a map and a loaded blade material. Every blade is drawn
         /// with the same timestamp, so they stay evenly spaced.
         /// </summary>
-        public static void DrawCrowsForPawn(Pawn pawn)
+        public static void DrawSwordsForPawn(Pawn pawn)
         {
             if (!pawnSwords.TryGetValue(pawn.thingIDNumber, out List<SwordVisualData> swords)) return;
             if (pawn.Map == null) return;
@@ -761,7 +761,7 @@ namespace VPE_Nexus
             Graphics.DrawMesh(MeshPool.plane10, matrix, auraMat, 0);
         }
 
-        public static bool HasCrows(Pawn pawn)
+        public static bool HasSwords(Pawn pawn)
         {
             return pawnSwords.ContainsKey(pawn.thingIDNumber);
         }
@@ -1009,7 +1009,7 @@ namespace VPE_Nexus
     // ------------------------------------------------------------------------
 
     [HarmonyPatch(typeof(Pawn), nameof(Pawn.DrawAt))]
-    public static class SoulFlight_DrawCrows_Patch
+    public static class SoulFlight_DrawSwords_Patch
     {
         /// <summary>
         /// The prefix draws the aura before the pawn, so the aura sits under the pawn's own draw
@@ -1019,18 +1019,18 @@ namespace VPE_Nexus
         [HarmonyPrefix]
         public static void Prefix(Pawn __instance)
         {
-            if (__instance.Spawned && SoulFlightCrowRenderer.HasCrows(__instance))
+            if (__instance.Spawned && SoulFlightSwordRenderer.HasSwords(__instance))
             {
-                SoulFlightCrowRenderer.DrawAuraForPawn(__instance);
+                SoulFlightSwordRenderer.DrawAuraForPawn(__instance);
             }
         }
 
         [HarmonyPostfix]
         public static void Postfix(Pawn __instance)
         {
-            if (__instance.Spawned && SoulFlightCrowRenderer.HasCrows(__instance))
+            if (__instance.Spawned && SoulFlightSwordRenderer.HasSwords(__instance))
             {
-                SoulFlightCrowRenderer.DrawCrowsForPawn(__instance);
+                SoulFlightSwordRenderer.DrawSwordsForPawn(__instance);
             }
         }
     }
