@@ -58,8 +58,8 @@ namespace VPE_Nexus
 
             // The caster is set before spawning, so the comp's first tick finds a living caster
             // instead of destroying the well.
-            Thing bh2 = ThingMaker.MakeThing(bhDef);
-            CompBlackHoleEffect comp = bh2.TryGetComp<CompBlackHoleEffect>();
+            Thing newBlackHole = ThingMaker.MakeThing(bhDef);
+            CompBlackHoleEffect comp = newBlackHole.TryGetComp<CompBlackHoleEffect>();
             if (comp != null)
             {
                 comp.caster = pawn;
@@ -70,7 +70,7 @@ namespace VPE_Nexus
             if (sound != null)
                 sound.PlayOneShot(new TargetInfo(targets[0].Cell, pawn.Map));
 
-            GenSpawn.Spawn(bh2, targets[0].Cell, pawn.Map, pawn.Rotation);
+            GenSpawn.Spawn(newBlackHole, targets[0].Cell, pawn.Map, pawn.Rotation);
         }
     }
 

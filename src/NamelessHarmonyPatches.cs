@@ -51,7 +51,7 @@ namespace VPE_Nexus
             }
 
             // Find a colonist with the passive active and < 4 decoys
-            Pawn eligiblePasseur = null;
+            Pawn eligibleColonist = null;
             // Straight-line cell distance. For example, a colonist at (0,0) and a death at (10,4)
             // are sqrt(116) ≈ 10.77 apart, so the colonist qualifies.
             float radius = 10.9f;
@@ -71,14 +71,14 @@ namespace VPE_Nexus
                         int existingDecoys = map.listerThings.AllThings.OfType<NamelessDecoy>().Count(d => d.pawn == colonist);
                         if (existingDecoys < 4)
                         {
-                            eligiblePasseur = colonist;
+                            eligibleColonist = colonist;
                             break;
                         }
                     }
                 }
             }
 
-            if (eligiblePasseur != null)
+            if (eligibleColonist != null)
             {
                 // With the silent lookup, a missing def means no decoy and no smoke. The cast
                 // below requires the def to produce a NamelessDecoy, or it throws
@@ -89,7 +89,7 @@ namespace VPE_Nexus
                     NamelessDecoy decoyThing = (NamelessDecoy)ThingMaker.MakeThing(decoyDef);
                     // The owner is set before spawning. The count on the ownership check above
                     // matches decoys by this field.
-                    decoyThing.pawn = eligiblePasseur;
+                    decoyThing.pawn = eligibleColonist;
                     GenSpawn.Spawn(decoyThing, deathPos, map);
 
                     FleckMaker.ThrowSmoke(deathPos.ToVector3Shifted(), map, 1.5f);
